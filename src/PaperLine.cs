@@ -11,7 +11,7 @@ namespace PopUp3D
     {
         private int m_p1index;
         private int m_p2index;
-        protected PaperBasePolygon Polygon { get; set; }
+        protected internal PaperBasePolygon Polygon { get; set; }
         internal int P1Index
         {
             get { return m_p1index; }

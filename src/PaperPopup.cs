@@ -189,7 +189,7 @@ namespace PopUp3D
 								if (!hole)
 								{
 									// the polygon material will not be inverted
-									polygon = new PaperPolygon(polygonSideLines, popup.Size, this, lineType);
+									polygon = new PaperPolygon(polygonSideLines, popup.Size, this, lineType, false);
 								}
 							}
 							if (!hole)
@@ -519,7 +519,7 @@ namespace PopUp3D
 			// polygon is marked unfixable.
 			if (!bf.IsConsistent())
 			{
-				p.AddTransform(rotateTransform.Inverse);
+				p.AddTransform((Transform3D)rotateTransform.Inverse);
 				InvalidFolding = true;
 				p.CantFix();
 			}
@@ -1010,7 +1010,7 @@ namespace PopUp3D
 				}
 				intersections.Sort();
 				MergeSegments(intersections);
-				if (!tempPolygon.UpdateShape(intersections, extrusionFold))
+				if (!tempPolygon.UpdateShape(intersections, extrusionFold, false))
 				{
 					return null;
 				}

@@ -7,7 +7,7 @@ namespace PopUp3D
     /// A temporary piece moved along m_translate by an offset, with the offset showing as a signed
     /// Y shift in popup coordinates.
     /// </summary>
-    internal class PaperTempFrontPolygon : PaperTempPolygon
+    internal abstract class PaperTempFrontPolygon : PaperTempPolygon
     {
         protected double m_offset;
         protected int m_popupOffsetSign;

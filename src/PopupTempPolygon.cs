@@ -155,6 +155,8 @@ namespace PopUp3D
             {
                 return true;
             }
+            // The live segment now starts at the previous point, which is no longer a vertex.
+            Points.RemoveAt(Points.Count - 1);
             return false;
         }
 

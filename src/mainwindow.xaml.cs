@@ -2315,7 +2315,7 @@ namespace PopUp3D
                     if (m_paperPopup.TempValid)
                     {
                         bool collision = m_popup.UpdateMovingPolygon(vector);
-                        m_paperPopup.UpdateTempMaterial(collision);
+                        m_paperPopup.UpdateTempMaterial(!collision);
                     }
                 }
             }
