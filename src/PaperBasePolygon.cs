@@ -50,6 +50,7 @@ namespace PopUp3D
 			m_points.Add(p2 + orthogonalVector);
 			m_points.Add(p2 - orthogonalVector);
 			m_points.Add(p1 - orthogonalVector);
+			m_points.ForEach(UpdateBoundaries);
 			m_normal = normal;
 		}
 

@@ -470,8 +470,9 @@ namespace PopUp3D
             List<PopupTempLine> lines = new List<PopupTempLine>();
             foreach (PaperFold fold in m_folds)
             {
-                if ((fold is PaperValleyFold && action == MainWindow.Action.ValleyFold)
-                    || (fold is PaperMountainFold && action == MainWindow.Action.MountainFold))
+                // The sides hang on the folds of the other kind than the moving fold's action.
+                if ((fold is PaperValleyFold && action == MainWindow.Action.MountainFold)
+                    || (fold is PaperMountainFold && action == MainWindow.Action.ValleyFold))
                 {
                     if (Math.Abs(fold.PolygonsAngle() - foldingAngle) < 0.05)
                     {

@@ -166,6 +166,8 @@ namespace PopUp3D
 			try
 			{
 				Reset();
+				// The model's depth: a sheet point (x, y) stands at (0, y, x).
+				Plane3D.MaxZ = popup.Size.Width;
 				popup.ResetLineCount();
 				popup.ResetLineValidity();
 				InvertedFolds.Clear();

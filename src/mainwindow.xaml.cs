@@ -228,9 +228,8 @@ namespace PopUp3D
             {
                 if (m_popup.Load(commandLineArgs[1]))
                 {
-                    // Only the file name is stored, not the full path, so later Save calls resolve
-                    // it against the working directory.
-                    m_filename = Path.GetFileName(commandLineArgs[1]);
+                    // The path is stored as given, so later Save calls write over the opened file.
+                    m_filename = commandLineArgs[1];
                 }
                 else
                 {
@@ -794,8 +793,7 @@ namespace PopUp3D
                 CreatePaperPopup();
             }
 
-            // The full path is stored here, unlike at startup, so the title shows the full path
-            // after opening.
+            // The path is stored, as at startup, so the title shows it after opening.
             UpdateWindowTitle();
 
             EnableMenuAndToolbarButtons();
@@ -1134,7 +1132,7 @@ namespace PopUp3D
                 Popup.DPI = Properties.Settings.Default.Dpi;
                 m_popup.InitBitmap();
                 m_popup.InitOverlayBitmap();
-                m_popup.UpdateOverlayBitmap();
+                m_popup.TryUpdateOverlayBitmap();
                 UpdateOptionsToolbar();
                 m_paperPopup.CreateTempMaterials();
                 CreatePaperPopup();
@@ -1196,6 +1194,8 @@ namespace PopUp3D
                     if (MessageBox.Show(Properties.Resources.ResetPopupWarning, Properties.Resources.Warning, MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK)
                     {
                         m_popup.Default();
+                        // The reset design, on its new paper, is not saved yet.
+                        m_popup.IsModified = true;
                         InitializeCamera();
 
                         m_undo.Clear();
@@ -3124,7 +3124,7 @@ namespace PopUp3D
                 m_popup = m_undo[m_undo.Count - 1];
                 m_popup.RestorePoints();
                 m_popup.InitBitmap();
-                m_popup.UpdateOverlayBitmap();
+                m_popup.TryUpdateOverlayBitmap();
                 CreatePaperPopup();
                 // The entry is removed only after the rebuild, so the undo count seen during
                 // CreatePaperPopup still includes it.
