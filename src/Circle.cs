@@ -42,7 +42,7 @@ namespace PopUp3D
             {
                 Vector3D direction = c.m_centre - m_centre;
                 // Project the direction onto the plane normal. It has to be zero
-                if (Vector3D.DotProduct(direction, m_normal) < GeometricTools.EPSILON)
+                if (Math.Abs(Vector3D.DotProduct(direction, m_normal)) < GeometricTools.EPSILON)
                 {
                     double length = direction.Length;
                     // Check that the circles are touching

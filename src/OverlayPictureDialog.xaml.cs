@@ -52,7 +52,16 @@ namespace PopUp3D
             // later-declared checkbox field is assigned.
             if (firstLayerCheck != null)
             {
-                string ext = System.IO.Path.GetExtension(fileNameEdit.Text).ToLower();
+                string ext;
+                try
+                {
+                    ext = System.IO.Path.GetExtension(fileNameEdit.Text).ToLower();
+                }
+                catch (ArgumentException)
+                {
+                    // A path holding a character that paths forbid has no extension.
+                    ext = "";
+                }
                 // Any extension other than .tif or .tiff disables the option and sets it checked.
                 firstLayerCheck.IsEnabled = ext.Equals(".tif", StringComparison.CurrentCultureIgnoreCase) || ext.Equals(".tiff", StringComparison.CurrentCultureIgnoreCase);
                 if (!ext.Equals(".tif", StringComparison.CurrentCultureIgnoreCase) && !ext.Equals(".tiff", StringComparison.CurrentCultureIgnoreCase))

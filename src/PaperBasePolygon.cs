@@ -72,18 +72,19 @@ namespace PopUp3D
             m_normal = polygon.m_normal;
 			m_mesh = new MeshGeometry3D();
 
-			// Copies the mesh as unindexed triangles, one index per position, and takes no texture
+			// Copies the mesh positions with the source's triangles, and takes no texture
 			// coordinates from the source.
 			for (int i = 0; i < polygon.m_mesh.Positions.Count; i++)
 			{
-				m_mesh.TriangleIndices.Add(i);
 				m_mesh.Positions.Add(new Point3D(polygon.m_mesh.Positions[i].X, polygon.m_mesh.Positions[i].Y, polygon.m_mesh.Positions[i].Z));
 				m_mesh.Normals.Add(m_normal);
 			}
+			foreach (int index in polygon.m_mesh.TriangleIndices)
+				m_mesh.TriangleIndices.Add(index);
 
-			// The transform group is shared with the source, so later AddTransform calls on either
-			// one also change the other's group.
-			m_transform = polygon.m_transform;
+			// A group of its own holding the source's transforms, so later AddTransform calls on
+			// either one leave the other's group unchanged.
+			m_transform = polygon.GetTransform();
 		}
 
 		internal virtual void Initialize()
@@ -282,6 +283,10 @@ namespace PopUp3D
 
             for (int i = 0; i < m_points.Count; i++)
                 m_points[i] = transform.Transform(m_points[i]);
+
+            m_minZ = double.MaxValue;
+            m_maxZ = double.MinValue;
+            m_points.ForEach(UpdateBoundaries);
 
 			m_normal = transform.Transform(m_normal);
 

@@ -877,8 +877,10 @@ namespace PopUp3D
 						m_tempPolygons.Add(new PaperTempSidePolygon(HitPolygon, HitFold, foldingLine));
 					}
 					CreateTempVisual3D();
-					UpdateTempExtrusionPolygons(Math.Abs(moveValue));
+					// The new models show the valid material; the update below changes it when the
+					// move is not valid.
 					TempValid = true;
+					UpdateTempExtrusionPolygons(Math.Abs(moveValue));
 				}
 				else
 				{

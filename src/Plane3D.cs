@@ -27,7 +27,7 @@ namespace PopUp3D
 
         internal bool IsParallel(Plane3D p)
         {
-            return (Vector3D.DotProduct(m_normal, p.m_normal) - (m_normal.Length * p.m_normal.Length)) < 1e-08;
+            return ((m_normal.Length * p.m_normal.Length) - Math.Abs(Vector3D.DotProduct(m_normal, p.m_normal))) < 1e-08;
         }
 
         internal Point3D IntersectionZ0(Plane3D plane)
@@ -51,7 +51,7 @@ namespace PopUp3D
 
         internal bool Contains(Point3D point)
         {
-            return Vector3D.DotProduct(point - m_point, m_normal) < 1e-08;
+            return Math.Abs(Vector3D.DotProduct(point - m_point, m_normal)) < 1e-08;
         }
 
         internal bool IntersectionSegment(Plane3D plane, out Point3D p1, out Point3D p2)

@@ -112,8 +112,7 @@ namespace PopUp3D
         public override string ToString()
         {
             string result = "Polygon with " + Points.Count.ToString() + " points\n";
-            // Steps by two, so only every other point is listed.
-            for (int i = 0; i < Points.Count; i+=2)
+            for (int i = 0; i < Points.Count; i++)
             {
                 result += "[" + i.ToString() + "] " + Points[i].ToString() + "\n";
             }

@@ -66,10 +66,10 @@ namespace PopUp3D
 		{
 			Vector v = P2 - P1;
 			v.Normalize();
-			// The X component is made non-negative so folds drawn in opposite directions give the
-			// same direction vector; for example (-3,4) normalises to (-0.6,0.8) and becomes
-			// (0.6,0.8).
-			if (v.X < 0) v.X = -v.X;
+			// The vector is reversed when X is negative so folds drawn in opposite directions give
+			// the same direction vector; for example (-3,4) normalises to (-0.6,0.8) and becomes
+			// (0.6,-0.8).
+			if (v.X < 0) v = -v;
 			return v;
 		}
 

@@ -245,13 +245,11 @@ namespace PopUp3D
             {
                 XmlNode vertexNode = doc.CreateElement("Vertex");
                 XmlNode nodeX = doc.CreateElement("X");
-                // ToString uses the current culture, and LoadPointXml reads back with the current
-                // culture, so a file written under one decimal separator may not load under
-                // another.
-                nodeX.InnerText = point.Point.X.ToString();
+                // Written with a dot decimal separator, so the file loads under any culture.
+                nodeX.InnerText = point.Point.X.ToString(CultureInfo.InvariantCulture);
                 vertexNode.AppendChild(nodeX);
                 XmlNode nodeY = doc.CreateElement("Y");
-                nodeY.InnerText = point.Point.Y.ToString();
+                nodeY.InnerText = point.Point.Y.ToString(CultureInfo.InvariantCulture);
                 vertexNode.AppendChild(nodeY);
                 popupNode.AppendChild(vertexNode);
             }
@@ -261,12 +259,14 @@ namespace PopUp3D
         static internal void LoadPointXml(XmlNode n)
         {
             Point p = new Point();
+            // A comma is read as the decimal separator too, as files saved with a comma culture
+            // have it.
             foreach (XmlNode node in n.ChildNodes)
             {
                 if (node.Name == "X")
-                    p.X = Convert.ToDouble(node.InnerText);
+                    p.X = Convert.ToDouble(node.InnerText.Replace(',', '.'), CultureInfo.InvariantCulture);
                 else if (node.Name == "Y")
-                    p.Y = Convert.ToDouble(node.InnerText);
+                    p.Y = Convert.ToDouble(node.InnerText.Replace(',', '.'), CultureInfo.InvariantCulture);
             }
             // Appended without a duplicate lookup so indexes stay in file order and VertexIndex
             // values resolve to the right point.
@@ -670,6 +670,7 @@ namespace PopUp3D
                     graphics.FillPath(brush, path);
                     brush.Dispose();
                 }
+                path.Dispose();
             }
         }
 

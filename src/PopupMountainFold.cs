@@ -78,12 +78,12 @@ namespace PopUp3D
 			// Expects the base node to already carry a "style" attribute; if it were missing, att
 			// would be null here.
 			XmlAttribute att = (XmlAttribute)edge.Attributes.GetNamedItem("style");
-			// With LinesAtBack set, the colour is swapped to the valley colour, but the dash
-			// pattern below always stays the mountain one.
+			// With LinesAtBack set, colour and dash pattern are the valley ones, as GetPen's reverse.
 			att.Value += GetSvgLineStyle(Properties.Settings.Default.LinesAtBack ? Properties.Settings.Default.ValleyColor :
 																					Properties.Settings.Default.MountainColor,
 																					Properties.Settings.Default.LineWidth);
-			att.Value += ";"+GetSvgDash(Properties.Settings.Default.MountainDashPattern);
+			att.Value += ";"+GetSvgDash(Properties.Settings.Default.LinesAtBack ? Properties.Settings.Default.ValleyDashPattern :
+																				  Properties.Settings.Default.MountainDashPattern);
 
 			return edge;
 		}

@@ -47,8 +47,8 @@ namespace PopUp3D
         #region --- Grid buttons
         private void IncreaseGridStep(object sender, RoutedEventArgs e)
         {
-            // Text is digits only, but an empty box makes Convert.ToInt32 throw.
-            int same = Convert.ToInt32(gridStepNumber.Text);
+            // Text is digits only; an empty box counts as 0.
+            int.TryParse(gridStepNumber.Text, out int same);
             same++;
             gridStepNumber.Text = same.ToString();
             UpdateGridStepSize();
@@ -56,7 +56,7 @@ namespace PopUp3D
 
         private void DecreaseGridStep(object sender, RoutedEventArgs e)
         {
-            int same = Convert.ToInt32(gridStepNumber.Text);
+            int.TryParse(gridStepNumber.Text, out int same);
             same--;
             gridStepNumber.Text = same.ToString();
             UpdateGridStepSize();

@@ -75,6 +75,7 @@ namespace PopUp3D
             dashPen.DashPattern = new float[] { 1.0F, 1.0F };
             graphics.DrawPath(dashPen, beziers);
             dashPen.Dispose();
+            beziers.Dispose();
             // die Griffpunkte
             int handleSize = Popup.Pixels(HANDLE_SIZE) * 4;
             System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(m_valid ? Settings.Default.ToolsColor : Settings.Default.ToolsInvalidColor);

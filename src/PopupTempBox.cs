@@ -28,7 +28,7 @@ namespace PopUp3D
 
         // Abmessungen des Kästchens im Muster, m_p1 und m_p2 sind Diagonalpunkte
         internal double Width { get => P2().X - P1().X; }
-        internal double Height { get => (P3() - P2()).Length; }
+        internal double Height { get => (P3() - P1()).Length; }
         internal double Diagonal { get => (m_p2 - m_p1).Length; }
         const double SMALL_DIAGONAL = 3;
         internal bool IsSmall { get => Diagonal < SMALL_DIAGONAL; }

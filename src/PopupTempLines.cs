@@ -58,8 +58,8 @@ namespace PopUp3D
             foreach (string s in styleAttr.InnerText.Split(';'))
             {
                 if (s.Contains("stroke:")) {
-                    // Skips the seven characters of "stroke:" so only the colour value remains.
-                    string color = s.Substring(7).Trim();
+                    // Skips past "stroke:" so only the colour value remains.
+                    string color = s.Substring(s.IndexOf("stroke:") + 7).Trim();
                     System.Drawing.Color col;
                     if (color[0] == '#') {
                         col = System.Drawing.ColorTranslator.FromHtml(color);
@@ -128,13 +128,14 @@ namespace PopUp3D
             System.Xml.XmlNode dAttr = svgPath.Attributes.GetNamedItem("d");
             if (dAttr == null) { return; }
             // Splits on spaces and commas only, so commands must be separate tokens, as in "M
-            // 10,20 L 30,40".
-            string[] s = dAttr.InnerText.Split(SEPARATORS);
+            // 10,20 L 30,40"; runs of separators give no empty tokens.
+            string[] s = dAttr.InnerText.Split(SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
             if (s.Length < 2) { return; }
             int i = 0;
             string cmd = "M";
             Point p = new Point();
             Point sp = new Point();
+            Point start = new Point();
             while (i < s.Length)
             {
                 bool notBezier = true;
@@ -152,11 +153,10 @@ namespace PopUp3D
                         }
                     }
                 }
-                // Closing goes back to the first imported point, so Lines must already hold a line
-                // when z comes.
+                // Closing goes back to the start of the current subpath.
                 if ((cmd == "z") || (cmd == "Z"))
                 {
-                    p = Lines[0].P1;
+                    p = start;
                 }
                 else if (cmd == "H")
                 {
@@ -255,9 +255,8 @@ namespace PopUp3D
                     Lines.Clear();
                     return;
                 }
-                // Point (0,0) stands for "no previous point", so no segment is made from the first
-                // move-to; a path that really passes through the origin loses that segment.
-                if (sp != new Point(0, 0) & notBezier)
+                // No segment leads to a move-to.
+                if (cmd != "M" && cmd != "m" && notBezier)
                 {
                     if (action == MainWindow.Action.ValleyFold ||
                         action == MainWindow.Action.MountainFold)
@@ -273,6 +272,12 @@ namespace PopUp3D
                     Lines.Add(l);
                 }
                 sp = p;
+                if (cmd == "M" || cmd == "m")
+                {
+                    // A move-to starts a subpath, and the pairs after it are line-tos.
+                    start = p;
+                    cmd = cmd == "M" ? "L" : "l";
+                }
             }
             foreach(PopupTempLine l in Lines)
             {

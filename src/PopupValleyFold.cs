@@ -78,15 +78,18 @@ namespace PopUp3D
         {
             XmlNode xmlNode = base.GetSvgNode(svgDoc, id);
             XmlAttribute xAttr = xmlNode.Attributes.GetNamedItem("style") as XmlAttribute;
-            // With lines drawn at the back the valley is written in mountain colour, while its
-            // dash pattern is still the valley one.
+            // With lines drawn at the back the valley is written in mountain colour and dash
+            // pattern, as GetPen's reverse.
             xAttr.Value += GetSvgLineStyle(
                 Properties.Settings.Default.LinesAtBack
                     ? Properties.Settings.Default.MountainColor
                     : Properties.Settings.Default.ValleyColor,
                 Properties.Settings.Default.LineWidth
             );
-            xAttr.Value += ";" + GetSvgDash(Properties.Settings.Default.ValleyDashPattern);
+            xAttr.Value += ";" + GetSvgDash(
+                Properties.Settings.Default.LinesAtBack
+                    ? Properties.Settings.Default.MountainDashPattern
+                    : Properties.Settings.Default.ValleyDashPattern);
             return xmlNode;
         }
     }

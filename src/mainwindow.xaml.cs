@@ -592,6 +592,7 @@ namespace PopUp3D
             Point pt = new Point(0.0, 0.0);
             Point ptInWindowCoords = view.PointToScreen(pt);
             g.CopyFromScreen((int)ptInWindowCoords.X, (int)ptInWindowCoords.Y, 0, 0, screenSize);
+            g.Dispose();
             return bitmap;
         }
         #endregion
@@ -1010,9 +1011,10 @@ namespace PopUp3D
                 }
                 try
                 {
-                    Bitmap bitmap = ViewBitmap();
-                    bitmap.Save(dlg.FileName, format);
-                    bitmap.Dispose();
+                    using (Bitmap bitmap = ViewBitmap())
+                    {
+                        bitmap.Save(dlg.FileName, format);
+                    }
                 }
                 catch (Exception exception)
                 {
@@ -2772,8 +2774,11 @@ namespace PopUp3D
                 if (!hasSelectedLines || Keyboard.Modifiers == ModifierKeys.Alt || Keyboard.Modifiers == ModifierKeys.Shift)
                 {
                     m_paperPopup.UpdateHitObjects(view, mousePosition, GridStep(), true, true);
-                    // HitPolygon is dereferenced without a null check.
-                    m_popup.SelectLines(m_paperPopup.HitPolygon.PopupTempLines(), Keyboard.Modifiers == ModifierKeys.Alt, Keyboard.Modifiers == ModifierKeys.Shift);
+                    // A click beside the model hits no polygon.
+                    if (m_paperPopup.HitPolygon != null)
+                    {
+                        m_popup.SelectLines(m_paperPopup.HitPolygon.PopupTempLines(), Keyboard.Modifiers == ModifierKeys.Alt, Keyboard.Modifiers == ModifierKeys.Shift);
+                    }
                 }
             }
         }
