@@ -255,8 +255,14 @@ namespace PopUp3D
                     Lines.Clear();
                     return;
                 }
-                // No segment leads to a move-to.
-                if (cmd != "M" && cmd != "m" && notBezier)
+                if (cmd == "M" || cmd == "m")
+                {
+                    // A move-to starts a subpath: no segment leads to it, and the pairs after it
+                    // are line-tos.
+                    start = p;
+                    cmd = cmd == "M" ? "L" : "l";
+                }
+                else if (notBezier)
                 {
                     if (action == MainWindow.Action.ValleyFold ||
                         action == MainWindow.Action.MountainFold)
@@ -272,12 +278,6 @@ namespace PopUp3D
                     Lines.Add(l);
                 }
                 sp = p;
-                if (cmd == "M" || cmd == "m")
-                {
-                    // A move-to starts a subpath, and the pairs after it are line-tos.
-                    start = p;
-                    cmd = cmd == "M" ? "L" : "l";
-                }
             }
             foreach(PopupTempLine l in Lines)
             {
