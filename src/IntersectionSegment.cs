@@ -17,11 +17,11 @@ namespace PopUp3D
         {
 			var v = p1 - P1;
 			var outProduct = Vector3D.DotProduct(v, Out);
-			// Points within 1e-08 of the plane through P1 along Out count as on the boundary and
+			// Points within EPSILON of the plane through P1 along Out count as on the boundary and
 			// get NO_POINT_3D, neither p1 nor p2.
-			if (outProduct < -1e-08)
+			if (outProduct < -GeometricTools.EPSILON)
 				return p1;
-			if (outProduct > 1e-08)
+			if (outProduct > GeometricTools.EPSILON)
 				return p2;
 			return NO_POINT_3D;
 		}

@@ -197,7 +197,7 @@ namespace PopUp3D
 		{
             // Quick reject with a tolerance of one unit around the Z range before the plane and
             // ray-casting tests.
-            if (p.Z < m_minZ - 1 || p.Z > m_maxZ + 1)
+            if (p.Z < m_minZ - GeometricTools.BOUNDARIES_EPSILON || p.Z > m_maxZ + GeometricTools.BOUNDARIES_EPSILON)
                 return false;
 
 			var plane = new Plane3D(m_points[0], m_normal);
@@ -327,8 +327,8 @@ namespace PopUp3D
             {
 				// Snaps to the grid and rounds to 3 decimals; for example, grid 0.5 and Z = 1.26
 				// gives 1.5.
-				p.Z = Math.Round(gridSize * Math.Round(p.Z / gridSize), 3);
-				p.Y = Math.Round(gridSize * Math.Round(p.Y / gridSize), 3);
+				p.Z = Math.Round(gridSize * Math.Round(p.Z / gridSize), GeometricTools.ROUNDING_DECIMALS);
+				p.Y = Math.Round(gridSize * Math.Round(p.Y / gridSize), GeometricTools.ROUNDING_DECIMALS);
 			}
 
 			// Forces the point onto the sheet plane before mapping it forward again, so off-plane
@@ -400,7 +400,7 @@ namespace PopUp3D
                 if (intersections.Count > 1)
                 {
                     // Distinct removes only exact duplicates; near-duplicates are already filtered
-                    // within 1e-08 by IntersectionPositions.
+                    // within EPSILON by IntersectionPositions.
                     intersections = intersections.Distinct().ToList();
                     intersections.Sort();
 
@@ -441,7 +441,7 @@ namespace PopUp3D
                     bool contains = false;
                     for (int i=0; i<intersections.Count; i++)
                     {
-                        if (Math.Abs(intersections[i] - intersection) < 1e-08)
+                        if (Math.Abs(intersections[i] - intersection) < GeometricTools.EPSILON)
                         {
                             contains = true;
                             break;

@@ -144,8 +144,8 @@ namespace PopUp3D
 		internal bool IsConsistent(PaperFold fold)
 		{
 			// Folds of the same type always agree; mixed types agree only if their dihedral angles
-			// differ by under 0.05 degrees.
-			return GetFoldType() == fold.GetFoldType() || Math.Abs(PolygonsAngle() - fold.PolygonsAngle()) < 0.05;
+			// differ by under ANGLE_EPSILON degrees.
+			return GetFoldType() == fold.GetFoldType() || Math.Abs(PolygonsAngle() - fold.PolygonsAngle()) < GeometricTools.ANGLE_EPSILON;
 		}
 
 		//---------------------------------------------------------------------

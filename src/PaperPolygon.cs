@@ -430,10 +430,10 @@ namespace PopUp3D
         {
             foreach (PaperFold fold in m_folds)
             {
-                // The tolerance is 0.05 on either side, and with no folds the result is true.
+                // The tolerance is ANGLE_EPSILON on either side, and with no folds the result is true.
                 // MovingSideLines uses the same bound with a strict <, so the two agree at the
                 // limit.
-                if (Math.Abs(fold.PolygonsAngle() - foldingAngle) > 0.05) return false;
+                if (Math.Abs(fold.PolygonsAngle() - foldingAngle) > GeometricTools.ANGLE_EPSILON) return false;
             }
             return true;
         }
@@ -474,7 +474,7 @@ namespace PopUp3D
                 if ((fold is PaperValleyFold && action == MainWindow.Action.MountainFold)
                     || (fold is PaperMountainFold && action == MainWindow.Action.ValleyFold))
                 {
-                    if (Math.Abs(fold.PolygonsAngle() - foldingAngle) < 0.05)
+                    if (Math.Abs(fold.PolygonsAngle() - foldingAngle) < GeometricTools.ANGLE_EPSILON)
                     {
                         lines.Add(PopupLine(fold));
                     }

@@ -859,8 +859,8 @@ namespace PopUp3D
 			foldAction = MainWindow.Action.None;
 			double moveValue = move.Y;
 			HitFold = HitPolygon.GetMovingFold(Math.Sign(moveValue));
-			// Moves under 1e-8 count as no move and clear the preview.
-			if (HitPolygon.Moveable && Math.Abs(moveValue) > 1e-8 && HitFold != null)
+			// Moves under EPSILON count as no move and clear the preview.
+			if (HitPolygon.Moveable && Math.Abs(moveValue) > GeometricTools.EPSILON && HitFold != null)
 			{
 				if (0 == m_tempPolygons.Count)
 				{
@@ -1125,7 +1125,7 @@ namespace PopUp3D
 				&& tempBox.Width != 0
 				&& commonFold != BoxFold
 				&& m_tempPolygons.Count == 0
-				&& commonFold.PolygonsAngle() > 0.05)
+				&& commonFold.PolygonsAngle() > GeometricTools.ANGLE_EPSILON)
 			{
 				BoxFold = commonFold;
 				PopupFold foldBasis;
@@ -1225,8 +1225,8 @@ namespace PopUp3D
 					throw new ArgumentException(PopUp3D.Properties.Resources.UnjoinablePolygonsError);
 				}
 				// Equal first points in X and Y mean the polygons already meet along the line.
-				if (Math.Abs(polygon1P1.X - polygon2P1.X) < 1e-8
-						&& Math.Abs(polygon1P1.Y - polygon2P1.Y) < 1e-8)
+				if (Math.Abs(polygon1P1.X - polygon2P1.X) < GeometricTools.EPSILON
+						&& Math.Abs(polygon1P1.Y - polygon2P1.Y) < GeometricTools.EPSILON)
 				{
 					throw new ArgumentException(PopUp3D.Properties.Resources.PolygonsAlreadyJoinedError);
 				}

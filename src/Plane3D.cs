@@ -27,7 +27,7 @@ namespace PopUp3D
 
         internal bool IsParallel(Plane3D p)
         {
-            return ((m_normal.Length * p.m_normal.Length) - Math.Abs(Vector3D.DotProduct(m_normal, p.m_normal))) < 1e-08;
+            return ((m_normal.Length * p.m_normal.Length) - Math.Abs(Vector3D.DotProduct(m_normal, p.m_normal))) < GeometricTools.EPSILON;
         }
 
         internal Point3D IntersectionZ0(Plane3D plane)
@@ -51,7 +51,7 @@ namespace PopUp3D
 
         internal bool Contains(Point3D point)
         {
-            return Math.Abs(Vector3D.DotProduct(point - m_point, m_normal)) < 1e-08;
+            return Math.Abs(Vector3D.DotProduct(point - m_point, m_normal)) < GeometricTools.EPSILON;
         }
 
         internal bool IntersectionSegment(Plane3D plane, out Point3D p1, out Point3D p2)
@@ -86,7 +86,7 @@ namespace PopUp3D
                 v.Normalize();
                 // Also equal when the offset between the points lies in the plane, at 90 degrees
                 // to the normal.
-                if (Math.Abs(Vector3D.AngleBetween(v,m_normal)-90) < 1e-08)
+                if (Math.Abs(Vector3D.AngleBetween(v,m_normal)-GeometricTools.RIGHT_ANGLE) < GeometricTools.EPSILON)
                 {
                     return true;
                 }

@@ -393,12 +393,12 @@ namespace PopUp3D
         // Tells if the line is horizontal or vertical
         internal bool Horizontal()
         {
-            return Math.Abs(P1.Y - P2.Y) < 1e-8;
+            return Math.Abs(P1.Y - P2.Y) < GeometricTools.EPSILON;
         }
         
         internal bool Vertical()
         {
-            return Math.Abs(P1.X - P2.X) < 1e-8;
+            return Math.Abs(P1.X - P2.X) < GeometricTools.EPSILON;
         }
 
         // Checks if the line is a border line (the two points must be on a border)
@@ -465,7 +465,7 @@ namespace PopUp3D
             Vector pointVector = Point.Subtract(point, P1);
             // Endpoints return 0 first; this also keeps a zero-length line from reaching the
             // division below.
-            if (pointVector.Length < 1e-8 || (P2 - point).Length < 1e-8)
+            if (pointVector.Length < GeometricTools.EPSILON || (P2 - point).Length < GeometricTools.EPSILON)
                 return 0;
             // t is the projection of the point along the segment, 0 at P1 and 1 at P2; e.g.
             // segment (0,0)-(10,0) and point (4,3) gives t = 0.4 and distance 3.

@@ -1311,7 +1311,7 @@ namespace PopUp3D
 
             // Starts from a zero-angle AxisAngleRotation3D. RotateCamera(Vector3D, double)
             // requires camera.Transform to be a RotateTransform3D of that kind.
-            RotateTransform3D yourRotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 1, 0), 0));
+            RotateTransform3D yourRotation = new RotateTransform3D(new AxisAngleRotation3D(GeometricTools.Y_AXIS, 0));
             camera.Transform = yourRotation;
 
             RotateCamera(GeometricTools.Y_AXIS, -20);
@@ -2639,7 +2639,7 @@ namespace PopUp3D
                                     m_paperPopup.ResetAllTempTools();
                                     SetSelectAction();
                                 }
-                                else if (m_paperPopup.HitFold.PolygonsAngle() < 0.05)
+                                else if (m_paperPopup.HitFold.PolygonsAngle() < GeometricTools.ANGLE_EPSILON)
                                 {
                                     view.ReleaseMouseCapture();
                                     ShowErrorMessageBox(Properties.Resources.PolygonsNotFoldedError);
