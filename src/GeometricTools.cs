@@ -295,7 +295,7 @@ namespace PopUp3D
             Vector3D s1p = point - linePoint1;
             // Projects onto the infinite line, not clamped to the segment. Equal line points
             // divide by zero.
-            return new Point3D(linePoint1.X, linePoint1.Y, linePoint1.Z) + s1s2 * (Vector3D.DotProduct(s1p, s1s2) / Vector3D.DotProduct(s1s2, s1s2));
+            return linePoint1 + s1s2 * (Vector3D.DotProduct(s1p, s1s2) / Vector3D.DotProduct(s1s2, s1s2));
         }
 
         internal static bool SamePoints(Point3D p1, Point3D p2)
@@ -315,14 +315,12 @@ namespace PopUp3D
 
         internal static Vector3D RotateVector3D(Vector3D v, Vector3D axis, double angle)
         {
-            Vector3D result;
             Matrix3D rotation = Matrix3D.Identity;
             // The WPF Quaternion constructor takes the angle in degrees.
             Quaternion q = new Quaternion(axis, angle);
             rotation.Rotate(q);
 
-            result = rotation.Transform(v);
-            return result;
+            return rotation.Transform(v);
         }
 
         internal static double AngleBetween(Vector3D v1, Vector3D v2)

@@ -64,9 +64,8 @@ namespace PopUp3D
 
 			foreach (var point in polygon.m_points)
 			{
-				var p = new Point3D(point.X, point.Y, point.Z);
-				m_points.Add(p);
-                UpdateBoundaries(p);
+				m_points.Add(point);
+                UpdateBoundaries(point);
 			}
 
             m_normal = polygon.m_normal;
@@ -76,7 +75,7 @@ namespace PopUp3D
 			// coordinates from the source.
 			for (int i = 0; i < polygon.m_mesh.Positions.Count; i++)
 			{
-				m_mesh.Positions.Add(new Point3D(polygon.m_mesh.Positions[i].X, polygon.m_mesh.Positions[i].Y, polygon.m_mesh.Positions[i].Z));
+				m_mesh.Positions.Add(polygon.m_mesh.Positions[i]);
 				m_mesh.Normals.Add(m_normal);
 			}
 			foreach (int index in polygon.m_mesh.TriangleIndices)
@@ -460,7 +459,6 @@ namespace PopUp3D
         /// </summary>
         internal bool FindPerimeterLine(Point3D point, out Point3D p1, out Point3D p2)
         {
-            bool result = false;
             p1 = m_points.Last();
             p2 = new Point3D();
             foreach (var point2 in m_points)
@@ -472,7 +470,7 @@ namespace PopUp3D
                 }
                 p1 = point2;
             }
-            return result;
+            return false;
         }            
 
         internal PaperFold CreatePaperFold(PaperFold model, Point3D p1, Point3D p2, bool same = true)

@@ -73,8 +73,7 @@ namespace PopUp3D
 		{
 			// The angle is negated, so a positive angle turns the opposite way to
 			// AxisAngleRotation3D about this fold's axis, with P1 as the centre.
-			RotateTransform3D rt3d = new RotateTransform3D(new AxisAngleRotation3D(GetVector3D(), 0 - angle), P1);
-			return rt3d;
+			return new RotateTransform3D(new AxisAngleRotation3D(GetVector3D(), 0 - angle), P1);
 		}
 
 		//---------------------------------------------------------------------
@@ -105,7 +104,7 @@ namespace PopUp3D
 		internal double TempRightRotationAngle(PaperBasePolygon polygon)
 		{
 			// Gives +90 for the top polygon and -90 for the bottom.
-			return RIGHT_ANGLE * (int)RotationSign(polygon);
+			return RIGHT_ANGLE * RotationSign(polygon);
 		}
 
 		//---------------------------------------------------------------------

@@ -149,7 +149,6 @@ namespace PopUp3D
             m_uvPoints.Add(GetUVPoint(p1, size));
 
             Point3D previousP3d = firstP3d;
-            int countIndex = 1;
 
             foreach (PopupLine l in lines)
             {
@@ -165,7 +164,6 @@ namespace PopUp3D
                     m_uvPoints.Add(GetUVPoint(p1, size));
                     CreateFold(previousP3d, p3d, l, paperPopup);
                     previousP3d = p3d;
-                    countIndex++;
                 }
                 else CreateFold(previousP3d, m_points[0], l, paperPopup);
             }

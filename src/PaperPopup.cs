@@ -634,10 +634,10 @@ namespace PopUp3D
 			}
 			// The temporary visual is skipped by HitTestFilter, so the model hit always belongs to
 			// m_models.
-			polygon = m_models[m_hitTestResult.ModelHit as Model3D];
+			polygon = m_models[m_hitTestResult.ModelHit];
 			// the 3D model has a transform, so we need the raw 3D point before 3D transform here
 			Point3D point = m_hitTestResult.PointHit - m_modelOffset;
-			return m_models[m_hitTestResult.ModelHit as Model3D].PaperPoint(point, gridStep);
+			return m_models[m_hitTestResult.ModelHit].PaperPoint(point, gridStep);
 		}
 
 		internal Point GetHitPoint(Viewport3D view, Point mousePosition, double gridStep)
@@ -650,7 +650,7 @@ namespace PopUp3D
 			}
 			// the 3D model has a transform, so we need the raw 3D point before 3D transform here
 			Point3D point = m_hitTestResult.PointHit - m_modelOffset;
-			return m_models[m_hitTestResult.ModelHit as Model3D].PopupPoint(point, gridStep);
+			return m_models[m_hitTestResult.ModelHit].PopupPoint(point, gridStep);
 		}
 
 		public HitTestResultBehavior HitTestHandler(HitTestResult result)
@@ -1270,7 +1270,7 @@ namespace PopUp3D
 		#region Logging stuffs
 		public override string ToString()
 		{
-			string s =  String.Concat("PaperPopup: ", m_polygons.Count, " polygons\n");
+			string s = "PaperPopup: " + m_polygons.Count + " polygons\n";
 			foreach (PaperPolygon polygon in m_polygons)
 			{
 				s+= polygon;

@@ -175,7 +175,6 @@ namespace PopUp3D
                         RemoveSectionPoints(fromIndex + 1, toIndex - 1);
                         toIndex -= toIndex - fromIndex - 1;
                     }
-                    int direction;
                     int insertAt;
 
                     int sign2 = Math.Sign(m_points[CircularPointIndex(toIndex)].Z - m_points[CircularPointIndex(fromIndex)].Z);

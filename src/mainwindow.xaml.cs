@@ -587,7 +587,7 @@ namespace PopUp3D
             // Ratio of physical to WPF-unit screen width, e.g. 2880 / 1920 = 1.5 at 150% scaling.
             double scale = Screen.PrimaryScreen.Bounds.Width / SystemParameters.PrimaryScreenWidth;
             System.Drawing.Size screenSize = new System.Drawing.Size((int)(size.Width * scale), (int)(size.Height * scale));
-            Bitmap bitmap = new Bitmap((int)screenSize.Width, (int)screenSize.Height);
+            Bitmap bitmap = new Bitmap(screenSize.Width, screenSize.Height);
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap);
             Point pt = new Point(0.0, 0.0);
             Point ptInWindowCoords = view.PointToScreen(pt);
@@ -1311,8 +1311,7 @@ namespace PopUp3D
 
             // Starts from a zero-angle AxisAngleRotation3D. RotateCamera(Vector3D, double)
             // requires camera.Transform to be a RotateTransform3D of that kind.
-            RotateTransform3D yourRotation = new RotateTransform3D(new AxisAngleRotation3D(GeometricTools.Y_AXIS, 0));
-            camera.Transform = yourRotation;
+            camera.Transform = new RotateTransform3D(new AxisAngleRotation3D(GeometricTools.Y_AXIS, 0));
 
             RotateCamera(GeometricTools.Y_AXIS, -20);
             RotateCamera(GeometricTools.Z_AXIS, 20);
