@@ -23,7 +23,7 @@ namespace PopUp3D
             if (fileNameEdit.Text.Length > 0 && !System.IO.File.Exists(fileNameEdit.Text))
             {
                 MessageBox.Show(this, string.Format(Properties.Resources.FileNotExistingError, fileNameEdit.Text),
-                                Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Hand);
+                                Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             ((MainWindow)Owner).StoreUndo();

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 using System.Windows;
 using System.Drawing.Drawing2D;
@@ -13,13 +15,13 @@ namespace PopUp3D
     {
         internal Point InitialPoint;
 
-        internal System.Collections.Generic.List<PopupTempLine> Lines { get; private set; }
+        internal List<PopupTempLine> Lines { get; private set; }
         internal Vector Move { get; private set; }
 
         private Vector m_moveDirection;
-        private System.Collections.Generic.List<PopupLine> m_linkedLines;
-        private System.Collections.Generic.List<PopupLine> m_externalLinkedLines;
-        private System.Collections.Generic.List<Point> m_externalPoints;
+        private List<PopupLine> m_linkedLines;
+        private List<PopupLine> m_externalLinkedLines;
+        private List<Point> m_externalPoints;
 
         private static readonly Vector POSITIVE = new Vector(1, 1);
         private static readonly char[] SEPARATORS = new char[] { ' ', ',' };
@@ -111,7 +113,7 @@ namespace PopUp3D
         /// have no "d", give an empty set.
         /// </summary>
         public PopupTempLines(System.Xml.XmlNode svgPath, Size size) {
-            Lines = new System.Collections.Generic.List<PopupTempLine>();
+            Lines = new List<PopupTempLine>();
             m_externalLinkedLines = null;
             m_externalPoints = null;
             m_linkedLines = null;
@@ -291,7 +293,7 @@ namespace PopUp3D
         /// differ from the path one.
         /// </summary>
         public PopupTempLines(System.Xml.XmlNode svgLine, Size size, bool dummy) {
-            Lines = new System.Collections.Generic.List<PopupTempLine>();
+            Lines = new List<PopupTempLine>();
             m_externalLinkedLines = null;
             m_externalPoints = null;
             m_linkedLines = null;
@@ -349,10 +351,10 @@ namespace PopUp3D
         /// Copies the selected pattern lines so they can be moved; the border can never be selected
         /// into the set.
         /// </summary>
-        public PopupTempLines(System.Collections.Generic.List<PopupLine> popupLines) {
-            Lines = new System.Collections.Generic.List<PopupTempLine>();
-            m_externalLinkedLines = new System.Collections.Generic.List<PopupLine>();
-            m_externalPoints = new System.Collections.Generic.List<Point>();
+        public PopupTempLines(List<PopupLine> popupLines) {
+            Lines = new List<PopupTempLine>();
+            m_externalLinkedLines = new List<PopupLine>();
+            m_externalPoints = new List<Point>();
 
             foreach (PopupLine p in popupLines)
             {
@@ -370,9 +372,9 @@ namespace PopUp3D
             }
         }
 
-        internal System.Collections.Generic.List<Point> LinePoints()
+        internal List<Point> LinePoints()
         {
-            System.Collections.Generic.List<Point> points = new System.Collections.Generic.List<Point>();
+            List<Point> points = new List<Point>();
             foreach (PopupTempLine l in Lines)
             {
                 points.Add(l.P1);
@@ -380,7 +382,7 @@ namespace PopUp3D
             }
             // Duplicates are removed, so a point shared by two lines counts once, for example in
             // Center.
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(points));
+            return points.Distinct().ToList();
         }
 
         internal void Draw(System.Drawing.Graphics graphics, int width)
@@ -396,7 +398,7 @@ namespace PopUp3D
         /// touching the selection at exactly one end point are kept as the ones the slide moves
         /// along.
         /// </summary>
-        internal bool CheckParallelLinkedLines(System.Collections.Generic.List<PopupLine> linkedLines)
+        internal bool CheckParallelLinkedLines(List<PopupLine> linkedLines)
         {
             foreach (PopupLine l in linkedLines)
             {
@@ -473,7 +475,7 @@ namespace PopUp3D
         /// lines cross or overlap no unlinked, unselected line, and everything stays inside the
         /// card.
         /// </summary>
-        internal void UpdateSlideValidity(System.Collections.Generic.List<PopupLine> popupLines, Size popupSize)
+        internal void UpdateSlideValidity(List<PopupLine> popupLines, Size popupSize)
         {
             Invalid = false;
             bool crossLink = false;
@@ -574,7 +576,7 @@ namespace PopUp3D
         {
             Point center = new Point(0, 0);
 
-            System.Collections.Generic.List<Point> points = LinePoints();
+            List<Point> points = LinePoints();
             
             foreach (Point p in points)
             {
@@ -591,14 +593,14 @@ namespace PopUp3D
         /// Repeatedly traces closed outlines from lines whose both ends are shared; a dead end
         /// throws away its last line and tracing goes on until no starting line is left.
         /// </summary>
-        internal System.Collections.Generic.List<PopupPolygon> GetClosedPolygons()
+        internal List<PopupPolygon> GetClosedPolygons()
         {
             foreach (PopupTempLine l in Lines)
             {
                 l.ResetUseCount();
             }
             this.UseUnconnectedLines();
-            System.Collections.Generic.List<PopupLine> lines = new System.Collections.Generic.List<PopupLine>();
+            List<PopupLine> lines = new List<PopupLine>();
             foreach (PopupTempLine l in Lines)
             { 
                 if (l.IsUsable)
@@ -606,7 +608,7 @@ namespace PopUp3D
                     lines.Add(l);
                 }
             }
-            System.Collections.Generic.List<PopupPolygon> polygons = new System.Collections.Generic.List<PopupPolygon>();
+            List<PopupPolygon> polygons = new List<PopupPolygon>();
             while (true)
             {
                 bool valid = GetPolygon(lines, out PopupPolygon polygon);
@@ -628,14 +630,14 @@ namespace PopUp3D
         /// </summary>
         private void UseUnconnectedLines()
         {
-            System.Collections.Generic.List<Point> allPoints = new System.Collections.Generic.List<Point>();
+            List<Point> allPoints = new List<Point>();
             foreach (PopupTempLine l in Lines)
             {
                 allPoints.Add(l.P1);
                 allPoints.Add(l.P2);
             }
 
-            System.Collections.Generic.Dictionary<Point, int> occurrences = new System.Collections.Generic.Dictionary<Point, int>();
+            Dictionary<Point, int> occurrences = new Dictionary<Point, int>();
 
             foreach (Point p in allPoints)
             {
@@ -650,7 +652,7 @@ namespace PopUp3D
             }
 
             allPoints.Clear();
-            foreach (Point p in System.Linq.Enumerable.ToList(occurrences.Keys))
+            foreach (Point p in occurrences.Keys.ToList())
             {
                 if (occurrences[p] == 1)
                 {
@@ -666,7 +668,7 @@ namespace PopUp3D
             }
         }
 
-        internal bool GetPolygon(System.Collections.Generic.List<PopupLine> lines, out PopupPolygon polygon)
+        internal bool GetPolygon(List<PopupLine> lines, out PopupPolygon polygon)
         {
             polygon = null;
 
