@@ -90,11 +90,11 @@ namespace PopUp3D
         {
             position = 0.0;
             Vector segment = new Vector(p2.X - p1.X, p2.Y - p1.Y);
-            Vector length = new Vector(point.X - p1.X, point.Y - p1.Y);
+            Vector direction = new Vector(point.X - p1.X, point.Y - p1.Y);
 
             // Lines are aligned, we only have nor work
-            if (Math.Abs(Vector.AngleBetween(segment, length)) < ANGLE_EPSILON)
-                position = length.Length / segment.Length;
+            if (Math.Abs(Vector.AngleBetween(segment, direction)) < ANGLE_EPSILON)
+                position = direction.Length / segment.Length;
             else
                 return false;
 

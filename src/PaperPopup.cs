@@ -411,9 +411,9 @@ namespace PopUp3D
 		{
 			// Both polygons start from the transform of their already fixed neighbor before their
 			// own rotation is added.
-			PaperPolygon topPolygon = bottomFold.GetBottomPolygon();
+			PaperPolygon bottomPolygon = bottomFold.GetBottomPolygon();
 			Transform3DGroup topTransform = topFold.GetTopPolygon().GetTransform();
-			Transform3DGroup bottomTransform = topPolygon.GetTransform();
+			Transform3DGroup bottomTransform = bottomPolygon.GetTransform();
 			bottom.AddTransform(bottomTransform);
 			top.AddTransform(topTransform);
 			// When no angles exist the polygons are marked unfixable, yet the rotations below
@@ -1036,18 +1036,18 @@ namespace PopUp3D
 			{
 				// Holes of the hit polygon are moved by the front polygon's offset, so only a
 				// preview that has a front polygon carries holes.
-				PaperTempFrontPolygon ttf = null;
+				PaperTempFrontPolygon frontPolygon = null;
 				foreach (PaperTempPolygon tempPolygon in m_tempPolygons)
 				{
-					if (tempPolygon is PaperTempFrontPolygon ftp)
+					if (tempPolygon is PaperTempFrontPolygon front)
 					{
-						ttf = ftp;
+						frontPolygon = front;
 						break;
 					}
 				}
-				if (null != ttf)
+				if (null != frontPolygon)
 				{
-					HitPolygon.GetHolesPopupPolygons(popupPolygons, ttf.OffsetVector());
+					HitPolygon.GetHolesPopupPolygons(popupPolygons, frontPolygon.OffsetVector());
 				}
 			}
 			return popupPolygons;

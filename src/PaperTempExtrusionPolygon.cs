@@ -13,15 +13,15 @@ namespace PopUp3D
         public PaperTempExtrusionPolygon(PaperBasePolygon paperPolygon, PaperFold fold, PopupTempPolygon popupPolygon) //X = !! Z, Y = Y
         {
             Initialize();
-            var firstPoint = popupPolygon.Lines[0].FirstLineFirstPoint();
+            var point = popupPolygon.Lines[0].FirstLineFirstPoint();
             
             foreach (var line in popupPolygon.Lines)
             {
-                var p = new Point3D(0, firstPoint.Y, firstPoint.X);
+                var p = new Point3D(0, point.Y, point.X);
                 m_points.Add(p);
                 UpdateBoundaries(p);
                 m_uvPoints.Add(new Point());
-                firstPoint = line.OtherPoint(firstPoint);
+                point = line.OtherPoint(point);
             }
 
             FinalizeConstruction(paperPolygon, fold);

@@ -177,12 +177,12 @@ namespace PopUp3D
                     }
                     int insertAt;
 
-                    int sign2 = Math.Sign(m_points[CircularPointIndex(toIndex)].Z - m_points[CircularPointIndex(fromIndex)].Z);
-                    int sign0 = Math.Sign(newPoints.Last().Z - newPoints.First().Z);
+                    int keptEndsDirection = Math.Sign(m_points[CircularPointIndex(toIndex)].Z - m_points[CircularPointIndex(fromIndex)].Z);
+                    int newPointsDirection = Math.Sign(newPoints.Last().Z - newPoints.First().Z);
 
                     // New points are reversed when they run in the opposite Z direction to the
                     // kept ends, so the outline does not cross itself.
-                    if (sign2==-sign0)
+                    if (keptEndsDirection==-newPointsDirection)
                     {
                         newPoints.Reverse();
                     }

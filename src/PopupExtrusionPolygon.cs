@@ -83,10 +83,10 @@ namespace PopUp3D
 			{
 				if (SideFolds.Count > 1)
 				{
-					PopupFold theType = SideFolds[0];
+					PopupFold firstFold = SideFolds[0];
 
 					for (int i = 1; i < SideFolds.Count; i++)
-						if (theType.Type() != SideFolds[i].Type())
+						if (firstFold.Type() != SideFolds[i].Type())
 							throw new ArgumentException(Properties.Resources.PolygonCutDoubleFoldError);
 				}
 

@@ -48,17 +48,17 @@ namespace PopUp3D
         private void IncreaseGridStep(object sender, RoutedEventArgs e)
         {
             // Text is digits only; an empty box counts as 0.
-            int.TryParse(gridStepNumber.Text, out int same);
-            same++;
-            gridStepNumber.Text = same.ToString();
+            int.TryParse(gridStepNumber.Text, out int gridStepCount);
+            gridStepCount++;
+            gridStepNumber.Text = gridStepCount.ToString();
             UpdateGridStepSize();
         }
 
         private void DecreaseGridStep(object sender, RoutedEventArgs e)
         {
-            int.TryParse(gridStepNumber.Text, out int same);
-            same--;
-            gridStepNumber.Text = same.ToString();
+            int.TryParse(gridStepNumber.Text, out int gridStepCount);
+            gridStepCount--;
+            gridStepNumber.Text = gridStepCount.ToString();
             UpdateGridStepSize();
         }
 

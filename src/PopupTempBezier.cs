@@ -84,9 +84,9 @@ namespace PopUp3D
             brush.Dispose();
         }
 
-        private void DrawHandle(System.Drawing.Graphics graphics, Point point, int radius, System.Drawing.SolidBrush handleBrush) {
+        private void DrawHandle(System.Drawing.Graphics graphics, Point point, int size, System.Drawing.SolidBrush handleBrush) {
             System.Drawing.Point p = Popup.DrawingPoint(point);
-            graphics.FillEllipse(handleBrush, p.X - radius / 2, p.Y - radius / 2, radius, radius);
+            graphics.FillEllipse(handleBrush, p.X - size / 2, p.Y - size / 2, size, size);
         }
 
         // die Position auf der Bezierkurve kalkulieren

@@ -599,7 +599,7 @@ namespace PopUp3D
             {
                 l.ResetUseCount();
             }
-            this.UseUnconnectedLines();
+            this.SetUnconnectedLinesUnusable();
             List<PopupLine> lines = new List<PopupLine>();
             foreach (PopupTempLine l in Lines)
             { 
@@ -628,7 +628,7 @@ namespace PopUp3D
         /// Lines with an end that no other line touches cannot be part of a closed outline, so they
         /// are left out before tracing.
         /// </summary>
-        private void UseUnconnectedLines()
+        private void SetUnconnectedLinesUnusable()
         {
             List<Point> allPoints = new List<Point>();
             foreach (PopupTempLine l in Lines)

@@ -590,8 +590,8 @@ namespace PopUp3D
             Bitmap bitmap = new Bitmap(screenSize.Width, screenSize.Height);
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap);
             Point pt = new Point(0.0, 0.0);
-            Point ptInWindowCoords = view.PointToScreen(pt);
-            g.CopyFromScreen((int)ptInWindowCoords.X, (int)ptInWindowCoords.Y, 0, 0, screenSize);
+            Point screenOrigin = view.PointToScreen(pt);
+            g.CopyFromScreen((int)screenOrigin.X, (int)screenOrigin.Y, 0, 0, screenSize);
             g.Dispose();
             return bitmap;
         }
@@ -679,19 +679,19 @@ namespace PopUp3D
         {
             // The ray hits the 3D model and the result is in 2D sheet coordinates, since the
             // folded shape is mapped back onto the sheet.
-            System.Windows.Point point3D = m_paperPopup.GetHitPoint(view, mousePoint, gridStep);
-            if (point3D != NO_POINT)
+            System.Windows.Point sheetPoint = m_paperPopup.GetHitPoint(view, mousePoint, gridStep);
+            if (sheetPoint != NO_POINT)
             {
                 if (Properties.Settings.Default.Snap)
                 {
-                    System.Windows.Point pointSnap = m_popup.SnapPoint(point3D);
+                    System.Windows.Point pointSnap = m_popup.SnapPoint(sheetPoint);
                     if (pointSnap != NO_POINT)
                     {
                         return pointSnap;
                     }
                 }
             }
-            return point3D;
+            return sheetPoint;
         }
         /// <summary>
         /// After a line edit, removes lines the model reports as merged. It then rebuilds once
