@@ -704,8 +704,8 @@ namespace PopUp3D
                 List<PopupLine> mergedLines = m_paperPopup.MergedLines();
                 if (mergedLines.Count > 0)
                 {
-                    // DeleteLines is passed false; its effect depends on the DeleteLines
-                    // implementation.
+                    // false: the merged lines come from the model, so the design's lines lying
+                    // on them are deleted.
                     m_popup.DeleteLines(mergedLines, false);
                     CreatePaperPopup();
                 }
@@ -2341,9 +2341,8 @@ namespace PopUp3D
                         {
                             StoreUndo();
                             List<PopupLine> lines = new List<PopupLine>();
-                            // The passing true here, unlike CreateBox and ExtrudePolygon,
-                            // presumably marks a move; what it does depends on
-                            // GetExtrusionPopupLines.
+                            // true, unlike CreateBox and ExtrudePolygon: the hit polygon's holes
+                            // move with the front polygon.
                             List<PopupPolygon> polygons = m_paperPopup.GetExtrusionPopupLines(m_paperPopup.HitFold, lines, true);
                             if (polygons != null)
                             {
