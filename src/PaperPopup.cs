@@ -637,7 +637,7 @@ namespace PopUp3D
 			polygon = m_models[m_hitTestResult.ModelHit];
 			// the 3D model has a transform, so we need the raw 3D point before 3D transform here
 			Point3D point = m_hitTestResult.PointHit - m_modelOffset;
-			return m_models[m_hitTestResult.ModelHit].PaperPoint(point, gridStep);
+			return polygon.PaperPoint(point, gridStep);
 		}
 
 		internal Point GetHitPoint(Viewport3D view, Point mousePosition, double gridStep)
